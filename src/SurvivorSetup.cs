@@ -78,12 +78,14 @@ namespace SolemnLamentMod
 
             SetupSkills(BodyPrefab);
 
-            // Each activation state that the skill defs point to is registered so that it can be
-            // resolved by type, for example when a state change is sent over the network.
+            // Each activation state that the skill defs point to, and the Butterfly dash, are
+            // registered so that they can be resolved by type, for example when a state change is
+            // sent over the network.
             ContentAddition.AddEntityState<States.FireAlternating>(out _);
             ContentAddition.AddEntityState<States.Goodbye>(out _);
             ContentAddition.AddEntityState<States.LoadRounds>(out _);
             ContentAddition.AddEntityState<States.Finale>(out _);
+            ContentAddition.AddEntityState<States.ButterflyDash>(out _);
             ContentAddition.AddBody(BodyPrefab);
 
             Survivor = ScriptableObject.CreateInstance<SurvivorDef>();
