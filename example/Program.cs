@@ -32,7 +32,7 @@ static class Program
         foreach (var slot in new[] { slots.primary, slots.secondary, slots.utility, slots.special })
             Console.WriteLine("skill: " + Language.GetString(slot.skillFamily.variants[0].skillDef.skillNameToken));
 
-        var game = new Session(survivor, int.Parse(Arg("enemies", "3")), float.Parse(Arg("hp", "0")));
+        var game = new Session(survivor, int.Parse(Arg("enemies", "3")), float.Parse(Arg("hp", "0"))) { RealTime = true };
         var model = game.Player.GetComponent<ModelLocator>().modelTransform;
         Console.WriteLine("model: " + string.Join(", ", model.GetComponentsInChildren<Renderer>(true).Where(r => r.enabled).Select(r => r.name)));
         Record.TakeEffects();
@@ -61,6 +61,7 @@ static class Program
             Console.WriteLine("sounds: " + Counts(Record.TakeSounds()));
             Console.WriteLine("screen: " + Session.Screen());
         }
+        game.Wait(0.5f);
         UnityEngine.Application.Quit();
         return 0;
     }

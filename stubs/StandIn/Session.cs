@@ -63,7 +63,11 @@ namespace StandIn
         public readonly CharacterBody Player;
         public readonly List<CharacterBody> Enemies = new List<CharacterBody>();
         public readonly CameraRigController Rig;
+        /// <summary>Keeps each step to 1/60 s of wall-clock time, as a game runs (and its sound plays).</summary>
+        public bool RealTime;
         readonly InputBankTest input;
+        readonly System.Diagnostics.Stopwatch clock = new System.Diagnostics.Stopwatch();
+        long steps;
 
         /// <summary>
         /// The survivor's body at the origin, player-controlled on the player team, and the
@@ -122,6 +126,10 @@ namespace StandIn
                 input.jump.PushState(keys.Contains(0));
             }
             Engine.Step(Step);
+            if (!RealTime) return;
+            if (!clock.IsRunning) clock.Start();
+            var ahead = TimeSpan.FromSeconds(++steps * (double)Step) - clock.Elapsed;
+            if (ahead > TimeSpan.Zero) System.Threading.Thread.Sleep(ahead);
         }
 
         /// <summary>What a renderer would show over the world: live canvases and post-process volumes.</summary>
