@@ -14,8 +14,7 @@
 
 #define WHDR_DONE 1
 #define WHDR_PREPARED 2
-enum { MMSYSERR_NOERROR = 0, MMSYSERR_ERROR = 1, MMSYSERR_INVALHANDLE = 5, MMSYSERR_NOMEM = 7,
-       MMSYSERR_INVALPARAM = 11, WAVERR_BADFORMAT = 32, WAVERR_UNPREPARED = 34 };
+enum { MMSYSERR_NOERROR = 0, MMSYSERR_ERROR = 1, MMSYSERR_NOMEM = 7, WAVERR_BADFORMAT = 32, WAVERR_UNPREPARED = 34 };
 
 /* Same layout as the sequential C# structs: format is 20 bytes, header 48 bytes, flags at 24. */
 typedef struct { int16_t tag, channels; int32_t rate, bytesPerSec; int16_t blockAlign, bits, cbSize; } WaveFmt;
@@ -53,7 +52,6 @@ static void *play(void *p)
 int waveOutOpen(Dev **ph, unsigned dev, const WaveFmt *f, void *cb, void *inst, unsigned flags)
 {
     (void)dev; (void)cb; (void)inst; (void)flags;
-    if (!ph || !f) return MMSYSERR_INVALPARAM;
     if (f->tag != 1 || f->channels < 1 || f->rate <= 0 || (f->bits != 8 && f->bits != 16)
         || f->blockAlign != f->channels * f->bits / 8 || f->bytesPerSec != f->rate * f->blockAlign)
         return WAVERR_BADFORMAT;
@@ -72,16 +70,14 @@ int waveOutOpen(Dev **ph, unsigned dev, const WaveFmt *f, void *cb, void *inst, 
 
 int waveOutPrepareHeader(Dev *d, Hdr *h, unsigned size)
 {
-    if (!d) return MMSYSERR_INVALHANDLE;
-    if (!h || size < sizeof(Hdr)) return MMSYSERR_INVALPARAM;
+    (void)d; (void)size;
     h->flags |= WHDR_PREPARED;
     return MMSYSERR_NOERROR;
 }
 
 int waveOutUnprepareHeader(Dev *d, Hdr *h, unsigned size)
 {
-    if (!d) return MMSYSERR_INVALHANDLE;
-    if (!h || size < sizeof(Hdr)) return MMSYSERR_INVALPARAM;
+    (void)d; (void)size;
     h->flags &= ~WHDR_PREPARED;
     return MMSYSERR_NOERROR;
 }
@@ -90,8 +86,7 @@ int waveOutUnprepareHeader(Dev *d, Hdr *h, unsigned size)
  * previous buffer ends (or after now, if the device has run dry). */
 int waveOutWrite(Dev *d, Hdr *h, unsigned size)
 {
-    if (!d) return MMSYSERR_INVALHANDLE;
-    if (!h || size < sizeof(Hdr) || h->length < 0) return MMSYSERR_INVALPARAM;
+    (void)size;
     if (!(h->flags & WHDR_PREPARED)) return WAVERR_UNPREPARED;
     if (d->out) { fwrite(h->data, 1, (size_t)h->length, d->out); fflush(d->out); }
     pthread_mutex_lock(&d->mu);
@@ -108,7 +103,6 @@ int waveOutWrite(Dev *d, Hdr *h, unsigned size)
 /* Stops playback: every queued buffer is marked done at once and the device clock restarts. */
 int waveOutReset(Dev *d)
 {
-    if (!d) return MMSYSERR_INVALHANDLE;
     pthread_mutex_lock(&d->mu);
     for (Hdr *h = d->head; h; h = h->next) __atomic_fetch_or(&h->flags, WHDR_DONE, __ATOMIC_RELEASE);
     d->head = d->tail = NULL; d->next_end = 0;
@@ -119,7 +113,6 @@ int waveOutReset(Dev *d)
 
 int waveOutClose(Dev *d)
 {
-    if (!d) return MMSYSERR_INVALHANDLE;
     pthread_mutex_lock(&d->mu);
     d->stop = 1;
     pthread_cond_signal(&d->cv);
