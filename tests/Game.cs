@@ -1,7 +1,8 @@
 /*
  * The shared fixture: the plugin is loaded once per test run, as the loader does, and the tests
- * run one at a time. Start clears the bodies, rigs and overlays of the previous test and spawns a
- * new run with crits off, so that damage numbers are exact.
+ * run one at a time. The waveOut stand-in writes what it plays to the file Output. Start clears
+ * the bodies, rigs, overlays and effects of the previous test and spawns a new run with crits
+ * off, so that damage numbers are exact.
  */
 using System;
 using System.IO;
@@ -19,9 +20,14 @@ namespace SolemnLament.Tests
     public static class Game
     {
         public static readonly SurvivorDef Survivor;
+        public static readonly string Output = Path.Combine(Path.GetTempPath(), $"solemnlament-{Environment.ProcessId}.raw");
+
+        [System.Runtime.InteropServices.DllImport("libc")]
+        static extern int setenv(string name, string value, int overwrite);
 
         static Game()
         {
+            setenv("WINMM_OUT", Output, 1);
             Host.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "SolemnLament.dll"));
             Survivor = SurvivorCatalog.allSurvivorDefs.Single();
         }
@@ -30,7 +36,8 @@ namespace SolemnLament.Tests
         {
             foreach (var old in UnityEngine.Object.FindObjectsOfType<CharacterBody>().Select(c => c.gameObject)
                 .Concat(UnityEngine.Object.FindObjectsOfType<CameraRigController>().Select(c => c.gameObject))
-                .Concat(UnityEngine.Object.FindObjectsOfType<Canvas>().Select(c => c.gameObject)))
+                .Concat(UnityEngine.Object.FindObjectsOfType<Canvas>().Select(c => c.gameObject))
+                .Concat(UnityEngine.Object.FindObjectsOfType<EffectComponent>().Select(c => c.gameObject)))
                 UnityEngine.Object.Destroy(old);
             var game = new Session(Survivor, enemies, hp);
             game.Player.baseCrit = 0f;

@@ -86,6 +86,8 @@ namespace SolemnLament.Tests
             Console.SetOut(log);
             try { stubs.GetType("StandIn.Host").GetMethod("LoadPlugins").Invoke(null, new object[] { Path.Combine(dir, "SolemnLament.dll") }); }
             finally { Console.SetOut(console); }
+            // Quitting closes this copy's audio device, which would write into the same output.
+            stubs.GetType("UnityEngine.Application").GetMethod("Quit").Invoke(null, null);
             dynamic survivor = ((System.Collections.IEnumerable)stubs.GetType("RoR2.SurvivorCatalog").GetProperty("allSurvivorDefs").GetValue(null)).Cast<object>().Single();
             object prefab = survivor.bodyPrefab;
             var renderers = (object[])prefab.GetType().GetMethod("GetComponentsInChildren").MakeGenericMethod(stubs.GetType("UnityEngine.Renderer")).Invoke(prefab, new object[] { true });
