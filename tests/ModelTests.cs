@@ -62,11 +62,12 @@ namespace SolemnLament.Tests
             var animator = Model(anchor).GetComponent<Animator>();
             game.Move = Vector3.forward;
             game.Jump();
-            Assert.Equal((true, false), (animator.GetBool("isMoving"), animator.GetBool("isGrounded")));
-            Assert.Equal(7f, animator.GetFloat("forwardSpeed"), 3);
+            bool Flag(string name) => animator.GetBool(Animator.StringToHash(name));
+            Assert.Equal((true, false), (Flag("isMoving"), Flag("isGrounded")));
+            Assert.Equal(7f, animator.GetFloat(Animator.StringToHash("forwardSpeed")), 3);
             game.Move = Vector3.zero;
             game.Wait(1f);
-            Assert.Equal((false, true), (animator.GetBool("isMoving"), animator.GetBool("isGrounded")));
+            Assert.Equal((false, true), (Flag("isMoving"), Flag("isGrounded")));
             game.Press(1);
             game.Wait(0.02f);
             var flash = UnityEngine.Object.FindObjectsOfType<MuzzleFX>().Single();

@@ -110,18 +110,18 @@ namespace SolemnLament.Tests
         [Fact]
         public void OverlayPulsesAreThrottledAndFadeOut()
         {
-            Game.Start(enemies: 0);
+            var game = Game.Start(enemies: 0);
             var overlay = FinaleOverlay.Show();
             Assert.True(overlay.Pulse(true));
             Assert.False(overlay.Pulse(false));
-            StandIn.Engine.Run(0.1f);
+            game.Wait(0.1f);
             Assert.False(overlay.Pulse(false));
-            StandIn.Engine.Run(0.067f);
+            game.Wait(0.067f);
             Assert.True(overlay.Pulse(false));
-            StandIn.Engine.Run(0.1f);
+            game.Wait(0.1f);
             Assert.Matches("alpha=1.00 images=[1-9].*weight=1.00", StandIn.Session.Screen());
             overlay.Hide();
-            StandIn.Engine.Run(0.3f);
+            game.Wait(0.3f);
             Assert.False(overlay);
             Assert.Equal("none", StandIn.Session.Screen());
         }

@@ -14,7 +14,7 @@ namespace RoR2
 {
     public enum TeamIndex { None = -1, Neutral = 0, Player, Monster, Lunar, Void, Count }
     public enum DamageType { Generic = 0, DoT = 1 << 20 }
-    public enum DamageColorIndex { Default, Bleed, Heal, Item, Fragile, WeakPoint, Poison, DeathMark, Void }
+    public enum DamageColorIndex { Default, Fragile, WeakPoint, DeathMark, Void }
 
     public class BuffDef : ScriptableObject
     {
@@ -148,7 +148,7 @@ namespace RoR2
             float fromBarrier = Mathf.Min(barrier, amount);
             barrier -= fromBarrier;
             health = Mathf.Max(0f, health - (amount - fromBarrier));
-            var report = new DamageReport(info, this, amount);
+            var report = new DamageReport(info, this);
             GlobalEventManager.onServerDamageDealt?.Invoke(report);
             if (alive) return;
             GetComponent<TeamComponent>()?.Leave();
@@ -197,16 +197,12 @@ namespace RoR2
     public class DamageReport
     {
         public readonly DamageInfo damageInfo;
-        public readonly HealthComponent victim;
         public readonly CharacterBody victimBody, attackerBody;
         public readonly GameObject attacker;
-        public readonly float damageDealt;
 
-        public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt)
+        public DamageReport(DamageInfo damageInfo, HealthComponent victim)
         {
             this.damageInfo = damageInfo;
-            this.victim = victim;
-            this.damageDealt = damageDealt;
             victimBody = victim ? victim.body : null;
             attacker = damageInfo.attacker;
             attackerBody = attacker ? attacker.GetComponent<CharacterBody>() : null;
@@ -253,10 +249,7 @@ namespace RoR2
         }
     }
 
-    public class CharacterDirection : MonoBehaviour
-    {
-        [NonSerialized] public Vector3 forward = Vector3.forward;
-    }
+    public class CharacterDirection : MonoBehaviour { }
 
     public class InputBankTest : MonoBehaviour
     {

@@ -119,8 +119,7 @@ namespace RoR2
             model.AddComponent<ModelSkinController>().skins = new[] { skin };
             var animator = model.AddComponent<Animator>();
             animator.runtimeAnimatorController = new RuntimeAnimatorController { name = name };
-            animator.parameters = Array.ConvertAll(LocomotionParameters, p => new AnimatorControllerParameter
-            { name = p, type = p.StartsWith("is") ? AnimatorControllerParameterType.Bool : AnimatorControllerParameterType.Float });
+            animator.parameters = Array.ConvertAll(LocomotionParameters, p => new AnimatorControllerParameter { name = p });
             var pairs = new List<ChildLocator.NameTransformPair>();
             if (commando)
                 foreach (var (muzzle, side) in new[] { ("MuzzleLeft", -0.4f), ("MuzzleRight", 0.4f) })

@@ -24,7 +24,7 @@ namespace EntityStates
     public class EntityState
     {
         public RoR2.EntityStateMachine outer;
-        public float fixedAge, age;
+        public float fixedAge;
 
         protected GameObject gameObject => outer.gameObject;
         protected Transform transform => outer.transform;
@@ -42,7 +42,6 @@ namespace EntityStates
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
         public virtual void FixedUpdate() => fixedAge += Time.fixedDeltaTime;
-        public virtual void Update() => age += Time.deltaTime;
         public virtual InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Any;
         protected void PlayAnimation(string layerName, string animationStateName) { }
         protected RoR2.TeamIndex GetTeam() => teamComponent ? teamComponent.teamIndex : RoR2.TeamIndex.Neutral;
@@ -54,7 +53,7 @@ namespace EntityStates
         protected float attackSpeedStat => characterBody ? characterBody.attackSpeed : 1f;
         protected Ray GetAimRay() => inputBank ? inputBank.GetAimRay() : new Ray(transform.position, transform.forward);
         protected bool RollCrit() => characterBody && characterBody.RollCrit();
-        protected void StartAimMode(Ray aimRay, float duration, bool snap) { if (characterDirection) characterDirection.forward = aimRay.direction; }
+        protected void StartAimMode(Ray aimRay, float duration, bool snap) { }
         protected void AddRecoil(float verticalMin, float verticalMax, float horizontalMin, float horizontalMax) { }
     }
 
@@ -126,8 +125,6 @@ namespace RoR2
             if (nextState != null) SetState(nextState);
             state?.FixedUpdate();
         }
-
-        void Update() => state?.Update();
 
         public void SetState(EntityState newState)
         {
@@ -258,7 +255,6 @@ namespace RoR2
     public static class EffectCatalog
     {
         internal static readonly List<GameObject> effects = new List<GameObject>();
-        public static int effectCount => effects.Count;
     }
 
     public static class EntityStateCatalog

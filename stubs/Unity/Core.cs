@@ -64,7 +64,6 @@ namespace UnityEngine
         bool active = true;
         public int layer;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, new Type[0]) { }
 
         public GameObject(string name, params Type[] types)
@@ -171,11 +170,8 @@ namespace UnityEngine
         public Quaternion localRotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
 
-        public Transform parent { get => parentT; set => SetParent(value, true); }
+        public Transform parent => parentT;
         public Transform root => parentT == null ? this : parentT.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -313,12 +309,6 @@ namespace StandIn
                     Send(m, phase);
                 }
             objects.RemoveAll(g => g.destroyed);
-        }
-
-        /// <summary>Steps at 1/60 s until the given time has passed.</summary>
-        public static void Run(float seconds)
-        {
-            for (int i = Mathf.RoundToInt(seconds * 60f); i > 0; i--) Step(1f / 60f);
         }
 
         internal static void Send(MonoBehaviour m, string message)

@@ -48,11 +48,9 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
-            new Sprite { texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit, name = texture.name };
+            new Sprite { texture = texture, name = texture.name };
     }
 
     public class Shader : Object
@@ -80,7 +78,6 @@ namespace UnityEngine
         public bool HasProperty(string name) => values.ContainsKey(name) || (shader && shader.properties.Contains(name));
         public Texture GetTexture(string name) => values.TryGetValue(name, out var v) ? v as Texture : null;
         public Color GetColor(string name) => values.TryGetValue(name, out var v) && v is Color c ? c : Color.white;
-        public float GetFloat(string name) => values.TryGetValue(name, out var v) && v is float f ? f : 0f;
         public void SetTexture(string name, Texture value) => values[name] = value;
         public void SetColor(string name, Color value) => values[name] = value;
         public void SetFloat(string name, float value) => values[name] = value;
@@ -119,7 +116,6 @@ namespace UnityEngine
         public Color startColor { get; set; }
         public Color endColor { get; set; }
         public void SetPosition(int index, Vector3 position) => points[index] = position;
-        public Vector3 GetPosition(int index) => points[index];
     }
 
     /// <summary>A perspective camera: vertical field of view in degrees, the screen's aspect.</summary>
@@ -140,12 +136,9 @@ namespace UnityEngine
 
     public class RuntimeAnimatorController : Object { }
 
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
-
     public class AnimatorControllerParameter
     {
         public string name;
-        public AnimatorControllerParameterType type;
     }
 
     /// <summary>Keeps its controller's parameters by hash; playing animations shows nothing.</summary>
@@ -166,9 +159,7 @@ namespace UnityEngine
         }
 
         public bool GetBool(int id) => GetFloat(id) != 0f;
-        public bool GetBool(string name) => GetBool(StringToHash(name));
         public float GetFloat(int id) => values.TryGetValue(id, out var v) ? v : 0f;
-        public float GetFloat(string name) => GetFloat(StringToHash(name));
         public void SetBool(string name, bool value) => values[StringToHash(name)] = value ? 1f : 0f;
         public void SetFloat(string name, float value) => values[StringToHash(name)] = value;
     }

@@ -40,7 +40,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
     {
         readonly T result;
         public AsyncOperationHandle(T result) { this.result = result; }
-        public T Result => result;
         public T WaitForCompletion() => result;
     }
 }
