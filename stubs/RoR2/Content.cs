@@ -50,8 +50,8 @@ namespace RoR2
             body.baseNameToken = name.ToUpperInvariant() + "_NAME";
             if (!playable)
             {
-                body.baseMaxHealth = 480f;
-                body.levelMaxHealth = 144f;
+                body.baseMaxHealth = 2000f;
+                body.levelMaxHealth = 600f;
                 return root;
             }
             body.baseMaxHealth = 110f;
