@@ -31,15 +31,14 @@ namespace SolemnLament.Tests
             Assert.Equal(new[] { typeof(FireAlternating), typeof(Goodbye), typeof(LoadRounds), typeof(Finale) }, states);
         }
 
-        [Theory]
-        [InlineData("en", "Solemn Lament", "The Living & The Departed", "Solemn Lament: Finale")]
-        [InlineData("zh-CN", "圣宣", "生者与逝者", "圣宣·终幕")]
-        public void TokensResolveInBothLanguages(string language, string name, string passive, string special)
+        [Fact]
+        public void TokensResolveInBothLanguages()
         {
             var slots = Game.Survivor.bodyPrefab.GetComponent<SkillLocator>();
-            Assert.Equal(name, Language.GetString(Game.Survivor.displayNameToken, language));
-            Assert.Equal(passive, Language.GetString(slots.passiveSkill.skillNameToken, language));
-            Assert.Equal(special, Language.GetString(slots.special.skillFamily.variants[0].skillDef.skillNameToken, language));
+            string Name(string language) => string.Join(" / ", new[] { Game.Survivor.displayNameToken, slots.passiveSkill.skillNameToken,
+                slots.special.skillFamily.variants[0].skillDef.skillNameToken }.Select(t => Language.GetString(t, language)));
+            Assert.Equal("Solemn Lament / The Living & The Departed / Solemn Lament: Finale", Name("en"));
+            Assert.Equal("圣宣 / 生者与逝者 / 圣宣·终幕", Name("zh-CN"));
         }
     }
 }
