@@ -53,8 +53,9 @@ namespace UnityEngine
             return (T)map[original];
         }
 
+        /// <summary>The components of the type on every active object in the scene.</summary>
         public static T[] FindObjectsOfType<T>() where T : Object =>
-            StandIn.Engine.LiveObjects().SelectMany(g => g.components.OfType<T>()).ToArray();
+            StandIn.Engine.LiveObjects().Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<T>()).ToArray();
     }
 
     public sealed class GameObject : Object
