@@ -22,7 +22,7 @@ namespace SolemnLament.Tests
         public static readonly SurvivorDef Survivor;
         public static readonly string Output = Path.Combine(Path.GetTempPath(), $"solemnlament-{Environment.ProcessId}.raw");
 
-        [System.Runtime.InteropServices.DllImport("libc")]
+        [System.Runtime.InteropServices.DllImport("libc.so.6")]
         static extern int setenv(string name, string value, int overwrite);
 
         static Game()
