@@ -52,7 +52,6 @@ static class Program
                 case "wait": game.Wait(seconds); break;
                 default: Console.Error.WriteLine("unknown action " + action); return 2;
             }
-            Console.WriteLine($"-- {action}");
             Console.WriteLine($"t={Time.time:0.00}s player {Health(game.Player, false)} barrier={game.Player.healthComponent.barrier:0.#} "
                 + $"rounds={Buffs(game.Player, "SolemnLamentRounds")} finale={(Buffs(game.Player, "SolemnLamentFinale") > 0 ? "yes" : "no")} | "
                 + string.Join(" | ", game.Enemies.Select(e => $"{e.name} " + (e.healthComponent.alive
