@@ -35,7 +35,9 @@ namespace SolemnLament.Tests
             CharacterBody e0 = game.Enemies[0], e1 = game.Enemies[1], e2 = game.Enemies[2];
             game.Player.AddBuff(Game.Buff("Rounds"));
             game.Press(1);
-            Assert.Equal((12f + 14.4f, 14.4f, 0f), (Game.Lost(e0), Game.Lost(e1), Game.Lost(e2)), new Close());
+            Assert.Equal(12f + 14.4f, Game.Lost(e0), 3);
+            Assert.Equal(14.4f, Game.Lost(e1), 3);
+            Assert.Equal(0f, Game.Lost(e2));
             Assert.Equal((2, 1), (Game.Count(e0, "Living"), Game.Count(e1, "Living")));
             Assert.Equal(1, Record.TakeEffects()["SL_Detonate"]);
         }
@@ -136,13 +138,6 @@ namespace SolemnLament.Tests
                 Assert.NotNull(icon);
                 Assert.DoesNotContain(icon, new[] { RoR2Content.Buffs.Bleeding.iconSprite, RoR2Content.Buffs.ArmorBoost.iconSprite });
             }
-        }
-
-        class Close : System.Collections.Generic.IEqualityComparer<(float, float, float)>
-        {
-            public bool Equals((float, float, float) a, (float, float, float) b) =>
-                Mathf.Abs(a.Item1 - b.Item1) < 1e-3f && Mathf.Abs(a.Item2 - b.Item2) < 1e-3f && Mathf.Abs(a.Item3 - b.Item3) < 1e-3f;
-            public int GetHashCode((float, float, float) v) => 0;
         }
     }
 }
