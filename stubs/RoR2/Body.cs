@@ -173,6 +173,15 @@ namespace RoR2
         public static ReadOnlyCollection<TeamComponent> GetTeamMembers(TeamIndex team) => List(team).AsReadOnly();
         static List<TeamComponent> List(TeamIndex t) => members.TryGetValue(t, out var l) ? l : members[t] = new List<TeamComponent>();
 
+        /// <summary>The bodies of every team but the given one, team by team.</summary>
+        internal static CharacterBody[] BodiesOutside(TeamIndex team)
+        {
+            var bodies = new List<CharacterBody>();
+            for (var t = TeamIndex.Neutral; t < TeamIndex.Count; t++)
+                if (t != team) bodies.AddRange(List(t).Select(m => m.body).Where(b => b));
+            return bodies.ToArray();
+        }
+
         void Awake() => Join();
         void OnDestroy() => Leave();
         void Join() { if (!listed) List(team).Add(this); listed = true; }

@@ -37,20 +37,15 @@ namespace RoR2
             if (Physics.Raycast(origin, dir, out RaycastHit wall, max, LayerIndex.world.mask)) max = wall.distance;
             var team = owner ? owner.GetComponent<TeamComponent>() : null;
             var hits = new List<(float distance, HurtBox box)>();
-            for (var t = TeamIndex.Neutral; t < TeamIndex.Count; t++)
+            foreach (var body in TeamComponent.BodiesOutside(team ? team.teamIndex : TeamIndex.None))
             {
-                if (team && t == team.teamIndex) continue;
-                foreach (var member in TeamComponent.GetTeamMembers(t))
-                {
-                    var body = member.body;
-                    var box = body ? body.mainHurtBox : null;
-                    if (!box || body.gameObject == owner) continue;
-                    Vector3 to = box.transform.position - origin;
-                    float along = Vector3.Dot(to, dir), reach = radius + body.radius, off2 = to.sqrMagnitude - along * along;
-                    if (off2 > reach * reach) continue;
-                    float half = Mathf.Sqrt(reach * reach - off2), enter = along - half;
-                    if (enter <= max && along + half >= 0f) hits.Add((Mathf.Max(0f, enter), box));
-                }
+                var box = body.mainHurtBox;
+                if (!box || body.gameObject == owner) continue;
+                Vector3 to = box.transform.position - origin;
+                float along = Vector3.Dot(to, dir), reach = radius + body.radius, off2 = to.sqrMagnitude - along * along;
+                if (off2 > reach * reach) continue;
+                float half = Mathf.Sqrt(reach * reach - off2), enter = along - half;
+                if (enter <= max && along + half >= 0f) hits.Add((Mathf.Max(0f, enter), box));
             }
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
             if (stopperMask != 0 && hits.Count > 1) hits.RemoveRange(1, hits.Count - 1);
@@ -93,24 +88,19 @@ namespace RoR2
         public Result Fire()
         {
             var result = new Result();
-            for (var t = TeamIndex.Neutral; t < TeamIndex.Count; t++)
+            foreach (var body in TeamComponent.BodiesOutside(teamIndex))
             {
-                if (t == teamIndex) continue;
-                foreach (var member in TeamComponent.GetTeamMembers(t).ToArray())
+                if (body.gameObject == attacker || !body.healthComponent) continue;
+                Vector3 to = body.transform.position - position;
+                if (to.magnitude - body.radius > radius) continue;
+                var info = new DamageInfo
                 {
-                    var body = member.body;
-                    if (!body || body.gameObject == attacker || !body.healthComponent) continue;
-                    Vector3 to = body.transform.position - position;
-                    if (to.magnitude - body.radius > radius) continue;
-                    var info = new DamageInfo
-                    {
-                        attacker = attacker, inflictor = inflictor, damage = baseDamage, crit = crit, force = to.normalized * baseForce,
-                        procCoefficient = procCoefficient, position = body.corePosition, damageColorIndex = damageColorIndex, damageType = damageType,
-                    };
-                    R2API.DamageAPI.CopyModdedDamageTypes(this, info);
-                    body.healthComponent.TakeDamage(info);
-                    result.hitCount++;
-                }
+                    attacker = attacker, inflictor = inflictor, damage = baseDamage, crit = crit, force = to.normalized * baseForce,
+                    procCoefficient = procCoefficient, position = body.corePosition, damageColorIndex = damageColorIndex, damageType = damageType,
+                };
+                R2API.DamageAPI.CopyModdedDamageTypes(this, info);
+                body.healthComponent.TakeDamage(info);
+                result.hitCount++;
             }
             return result;
         }
