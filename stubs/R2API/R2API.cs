@@ -28,7 +28,7 @@ namespace R2API
         public static bool AddSurvivorDef(SurvivorDef survivorDef) => Add(SurvivorCatalog.survivors, survivorDef);
         public static bool AddSkillDef(SkillDef skillDef) => Add(SkillCatalog.skillDefs, skillDef);
         public static bool AddSkillFamily(SkillFamily skillFamily) => Add(SkillCatalog.skillFamilies, skillFamily);
-        public static bool AddBuffDef(BuffDef buffDef) => buffDef && BuffCatalog.Add(buffDef);
+        public static bool AddBuffDef(BuffDef buffDef) => buffDef && Add(BuffCatalog.defs, buffDef);
         public static bool AddEffect(GameObject effect) => effect && effect.GetComponent<EffectComponent>() && Add(EffectCatalog.effects, effect);
     }
 

@@ -320,7 +320,7 @@ namespace RoR2
                 def.name = name;
                 def.canStack = stack;
                 def.iconSprite = Sprite.Create(new Texture2D(64, 64, TextureFormat.RGBA32, false) { name = "tex" + name }, new Rect(0, 0, 64, 64), new Vector2(0.5f, 0.5f));
-                BuffCatalog.Add(def);
+                BuffCatalog.defs.Add(def);
                 return def;
             }
         }

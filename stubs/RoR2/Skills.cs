@@ -247,9 +247,8 @@ namespace RoR2
 
     public static class BuffCatalog
     {
-        static readonly List<BuffDef> defs = new List<BuffDef>();
+        internal static readonly List<BuffDef> defs = new List<BuffDef>();
         public static BuffDef[] buffDefs => defs.ToArray();
-        internal static bool Add(BuffDef def) { if (defs.Contains(def)) return false; defs.Add(def); return true; }
     }
 
     public static class EffectCatalog
