@@ -29,11 +29,9 @@ namespace BepInEx
 
         protected BaseUnityPlugin()
         {
-            var info = (BepInPlugin)GetCustomAttribute(GetType(), typeof(BepInPlugin));
+            var info = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
             Logger = new Logging.ManualLogSource(info?.Name ?? GetType().Name);
         }
-
-        static Attribute GetCustomAttribute(Type t, Type a) => Attribute.GetCustomAttribute(t, a);
     }
 }
 

@@ -377,8 +377,7 @@ namespace StandIn
 
         static GameObject Copy(GameObject src, Transform parent, Dictionary<Object, Object> map, List<(Component, Component)> pairs)
         {
-            var go = GameObject.Prefab(src.name);
-            go.isPrefab = false;
+            var go = new GameObject(src.name);
             go.layer = src.layer;
             if (src.transform is RectTransform) SwapToRect(go);
             map[src] = go;
