@@ -2,7 +2,6 @@
  * Loads vanilla effect prefabs through Addressables on first access and caches each one in its own
  * field, so later accesses reuse it.
  */
-using RoR2;
 using UnityEngine;
 
 namespace SolemnLamentMod

@@ -4,17 +4,8 @@
  * the first time either buff is present, hidden as a group when both counts are zero, and laid out
  * each frame evenly on one shared ring sized from the body's radius.
  */
-using BepInEx;
-using BepInEx.Logging;
 using RoR2;
-using R2API;
-using System;
-using System.IO.IsolatedStorage;
-using System.Runtime.ExceptionServices;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
-using System.Linq;
-using UnityEngine.Networking;
 
 namespace SolemnLamentMod
 {

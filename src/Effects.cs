@@ -8,7 +8,6 @@
 using RoR2;
 using R2API;
 using UnityEngine;
-using UnityEngine.Networking;
 
 namespace SolemnLamentMod
 {

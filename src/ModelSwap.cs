@@ -12,7 +12,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using RoR2;
-using RoR2.Skills;
 using UnityEngine;
 
 namespace SolemnLamentMod

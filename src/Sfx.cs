@@ -7,20 +7,10 @@
  * before Play. If no clip loads or the device fails to open, output stays null and Play falls back
  * to the game's own sound events.
  */
-using BepInEx;
-using BepInEx.Logging;
 using RoR2;
-using R2API;
 using System;
 using System.IO;
-using System.IO.IsolatedStorage;
-using System.Reflection;
-using System.Runtime.ExceptionServices;
-using System.Text;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
-using System.Linq;
-using UnityEngine.Networking;
 using System.Runtime.InteropServices;
 using System.Threading;
 

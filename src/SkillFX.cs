@@ -5,17 +5,8 @@
  * destroys itself once all of them have ended. Init also attaches a ButterflyMarker to every
  * character body as it starts.
  */
-using BepInEx;
-using BepInEx.Logging;
 using RoR2;
-using R2API;
-using System;
-using System.IO.IsolatedStorage;
-using System.Runtime.ExceptionServices;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
-using System.Linq;
-using UnityEngine.Networking;
 
 namespace SolemnLamentMod
 {

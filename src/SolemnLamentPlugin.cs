@@ -3,15 +3,6 @@
  * first, and Awake runs the mod's setup steps in a fixed order.
  */
 using BepInEx;
-using RoR2;
-using RoR2.Skills;
-using RoR2.Projectile;
-using RoR2.Stats;
-using RoR2.Achievements;
-using UnityEngine;
-using UnityEngine.Networking;
-using UnityEngine.UI;
-using R2API;
 
 namespace SolemnLamentMod
 {

@@ -6,12 +6,10 @@
  * families and the survivor def are all registered through ContentAddition. Init must run once,
  * before any of that content is needed, and the tokens it names are filled in by Tokens.
  */
-using BepInEx;
 using EntityStates;
 using RoR2;
 using RoR2.Skills;
 using R2API;
-using System.Linq;
 using System.Reflection;
 using UnityEngine;
 

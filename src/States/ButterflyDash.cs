@@ -6,8 +6,6 @@
  * Butterfly.Total.
  */
 using RoR2;
-using RoR2.Projectile;
-using R2API;
 using EntityStates;
 using UnityEngine;
 using UnityEngine.Networking;

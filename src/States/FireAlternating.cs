@@ -3,8 +3,6 @@
  * Butterfly Round if the body has any, fires through Shooting.Fire and leaves after 0.16s divided
  * by attack speed, for example 0.08s at attack speed 2.
  */
-using R2API;
-using RoR2;
 using EntityStates;
 using UnityEngine;
 using UnityEngine.Networking;

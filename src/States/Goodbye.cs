@@ -5,7 +5,6 @@
  */
 using EntityStates;
 using RoR2;
-using UnityEngine;
 using UnityEngine.Networking;
 
 namespace SolemnLamentMod.States

@@ -4,7 +4,6 @@
  */
 using RoR2;
 using EntityStates;
-using UnityEngine;
 using UnityEngine.Networking;
 
 namespace SolemnLamentMod.States

@@ -271,18 +271,3 @@ namespace RoR2
             : tables.TryGetValue("", out var all) && all.TryGetValue(token, out var a) ? a : token;
     }
 }
-
-namespace RoR2.Projectile
-{
-    public class ProjectileController : UnityEngine.MonoBehaviour { }
-}
-
-namespace RoR2.Stats
-{
-    public class StatDef { }
-}
-
-namespace RoR2.Achievements
-{
-    public class BaseAchievement { }
-}
