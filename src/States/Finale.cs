@@ -45,7 +45,7 @@ namespace SolemnLamentMod.States
             base.OnEnter();
             duration = baseDuration;
             gun = GetComponent<GunController>();
-            Sfx.Play("sfx_finale_start", transform.position, gameObject, "Play_commando_R", 0.8f);
+            Sfx.Play(Sfx.FinaleStart, transform.position, gameObject, "Play_commando_R", 0.8f);
             if (NetworkServer.active && characterBody)
                 characterBody.AddBuff(Buffs.FinaleArmor);
             if (isAuthority)
@@ -102,10 +102,10 @@ namespace SolemnLamentMod.States
             if (muzzleFx) EffectManager.SimpleMuzzleFlash(muzzleFx, gameObject, muzzle, false);
             // Beam run: alternate two sounds; each through the overlay pulses the
             // stamp. Without the overlay, fall back to a rate-limited fire sound.
-            if (overlay ? overlay.Pulse(stampWhite) : Time.unscaledTime - lastSound >= 0.15f)
+            if (overlay ? overlay.Pulse(stampWhite) : Time.unscaledTime - lastSound >= FinaleOverlay.MinPulseInterval)
             {
                 lastSound = Time.unscaledTime;
-                Sfx.Play(stampWhite ? "sfx_finale_shot1" : "sfx_finale_shot2", transform.position,
+                Sfx.Play(stampWhite ? Sfx.FinaleShot1 : Sfx.FinaleShot2, transform.position,
                     gameObject, "Play_commando_M1", 0.45f);
                 stampWhite = !stampWhite;
             }
@@ -194,7 +194,7 @@ namespace SolemnLamentMod.States
                 // Here the detonation coefficient is 0, while the secondary passes 2.
                 Butterfly.DetonateAll(characterBody, 0f);
             }
-            Sfx.Play("sfx_explode", transform.position, gameObject, "Play_bandit2_R_fire", 0.7f);
+            Sfx.Play(Sfx.Explode, transform.position, gameObject, "Play_bandit2_R_fire", 0.7f);
             base.OnExit();
         }
 

@@ -23,7 +23,7 @@ namespace SolemnLamentMod.States
             StartAimMode(GetAimRay(), 2f, false);
             PlayAnimation("Gesture Additive, Right", "FirePistol, Right");
             PlayAnimation("Gesture Additive, Left", "FirePistol, Left");
-            Sfx.Play("sfx_explode", transform.position, gameObject, "Play_bandit2_R_fire", 0.7f);
+            Sfx.Play(Sfx.Explode, transform.position, gameObject, "Play_bandit2_R_fire", 0.7f);
             if (Effects.MuzzleWhite) EffectManager.SimpleMuzzleFlash(Effects.Muzzle(false), gameObject, "MuzzleLeft", false);
             if (Effects.MuzzleBlack) EffectManager.SimpleMuzzleFlash(Effects.Muzzle(true), gameObject, "MuzzleRight", false);
             // Goodbye is a global detonation: every living enemy's Butterflies burst.
