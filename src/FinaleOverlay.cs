@@ -35,7 +35,7 @@ namespace SolemnLamentMod
         const int Pool = 8;                          // stamps reused once idle, else the oldest
         const int MaxCluster = 0;
         const int MaxInk = 26;   // small ink flies scattered mostly near the screen border
-        static Sprite[] holeWhite, holeWrecked;
+        static Sprite[] holeWhite, holeBlack;
         static Sprite flyWhite, flyBlack, flyInk;
         /// <summary>
         /// Set true only when the three fly sprites and variant 0 of both bursts load. While it
@@ -144,11 +144,11 @@ namespace SolemnLamentMod
             // only once per process.
             if (loaded) return;
             holeWhite = new Sprite[BurstVariants];
-            holeWrecked = new Sprite[BurstVariants];
+            holeBlack = new Sprite[BurstVariants];
             for (var v = 0; v < BurstVariants; v++)
             {
                 holeWhite[v] = Load("burst_white_" + v);
-                holeWrecked[v] = Load("burst_black_" + v);
+                holeBlack[v] = Load("burst_black_" + v);
             }
             flyWhite = Load("bfly_white");
             flyBlack = Load("bfly_black");
@@ -156,7 +156,7 @@ namespace SolemnLamentMod
             // Only variant 0 of each burst is checked, so the remaining variants can still be null
             // when this is true.
             loaded = flyWhite != null && flyBlack != null && flyInk != null
-                && holeWhite[0] != null && holeWrecked[0] != null;
+                && holeWhite[0] != null && holeBlack[0] != null;
             if (!loaded) SolemnLamentPlugin.Log?.LogWarning("Finale overlay textures missing");
         }
 
@@ -223,11 +223,11 @@ namespace SolemnLamentMod
             img.raycastTarget = false;
             img.preserveAspect = true;
             // Anchored to the bottom-left corner, so Place works in root pixel space.
-            var pivotOnly = (RectTransform)go.transform;
+            var tr = (RectTransform)go.transform;
             // With both anchors at the parent's bottom-left corner, anchoredPosition measures from
             // that corner in canvas units. This matches the p * size.x and q * size.y positions
             // Randomize computes.
-            pivotOnly.anchorMin = pivotOnly.anchorMax = Vector2.zero;
+            tr.anchorMin = tr.anchorMax = Vector2.zero;
             return img;
         }
 
@@ -283,7 +283,7 @@ namespace SolemnLamentMod
         {
             var size = rect.rect.size;
             // The canvas height is used as the unit for every size below.
-            var sloti = size.y;
+            var unit = size.y;
             // The integer overload excludes its maximum, so 15 to 26 flies are shown, and 26 fills
             // all MaxInk slots.
             var target = Random.Range(15, 27);
@@ -311,7 +311,7 @@ namespace SolemnLamentMod
                 // 0.5 to 0.9.
                 img.color = new Color(1f, 1f, 1f, Random.Range(0.5f, 0.9f));
                 pos = new Vector2(p * size.x, q * size.y);
-                Place(img, pos, sloti * Random.Range(0.05f, 0.11f),
+                Place(img, pos, unit * Random.Range(0.05f, 0.11f),
                     Random.Range(0f, 360f), Random.value < 0.5f);
             }
 
@@ -324,12 +324,12 @@ namespace SolemnLamentMod
             // from the last four holes.
             if (recent.Count > 4) recent.RemoveAt(0);
             // The hole is 540 to 702 units wide on the 1080-tall canvas.
-            var size0 = sloti * Random.Range(0.5f, 0.65f);
+            var holeSize = unit * Random.Range(0.5f, 0.65f);
             // The integer overload picks a variant from 0 to 3. A white shot uses the white bursts
             // and a black shot the black ones.
-            s.hole.sprite = (white ? holeWhite : holeWrecked)[Random.Range(0, BurstVariants)];
+            s.hole.sprite = (white ? holeWhite : holeBlack)[Random.Range(0, BurstVariants)];
             s.hole.color = new Color(1f, 1f, 1f, HoleAlpha);
-            Place(s.hole, at, size0, Random.Range(0f, 360f), Random.value < 0.5f);
+            Place(s.hole, at, holeSize, Random.Range(0f, 360f), Random.value < 0.5f);
 
             // Color flies ringed around the hole.
             var count = Random.Range(2, MaxCluster + 1);
@@ -338,12 +338,12 @@ namespace SolemnLamentMod
                 Image img = s.cluster[k];
                 if (k >= count) { img.gameObject.SetActive(false); continue; }
                 var ring = Random.Range(0f, Mathf.PI * 2f);
-                var dist = size0 * Random.Range(0.25f, 0.6f);
+                var dist = holeSize * Random.Range(0.25f, 0.6f);
                 img.sprite = white ? flyWhite : flyBlack;
                 img.color = Color.white;
                 Place(img,
                     at + new Vector2(Mathf.Cos(ring), Mathf.Sin(ring)) * dist,
-                    sloti * Random.Range(0.14f, 0.22f), Random.Range(-50f, 50f),
+                    unit * Random.Range(0.14f, 0.22f), Random.Range(-50f, 50f),
                     Random.value < 0.5f);
             }
         }

@@ -132,11 +132,11 @@ namespace SolemnLamentMod
             // The black burst is turned 60–120° away from the white one so the two don't line up.
             rw = UnityEngine.Random.Range(0f, 360f); rb = rw + UnityEngine.Random.Range(60f, 120f);
             float gf = d?.genericFloat ?? 0;
-            // play and ban come from genericFloat: above 0.5 keeps only the white burst, below
-            // -0.5 keeps only the black one, and either case plays the explosion sound.
-            bool play = gf > 0.5f, ban = gf < -0.5f; if (play || ban) Sfx.Play(Sfx.Explode, transform.position, null, null, 0.35f);
-            if (!ban) bw = MakeSprite(SkillFX.BurstW[UnityEngine.Random.Range(0, 4)], 2.4f * scale, Color.white, 3);
-            if (!play) bb = MakeSprite(SkillFX.BurstB[UnityEngine.Random.Range(0, 4)], 2.0f * scale, Color.white, 4);
+            // whiteOnly and blackOnly come from genericFloat: above 0.5 keeps only the white burst,
+            // below -0.5 keeps only the black one, and either case plays the explosion sound.
+            bool whiteOnly = gf > 0.5f, blackOnly = gf < -0.5f; if (whiteOnly || blackOnly) Sfx.Play(Sfx.Explode, transform.position, null, null, 0.35f);
+            if (!blackOnly) bw = MakeSprite(SkillFX.BurstW[UnityEngine.Random.Range(0, 4)], 2.4f * scale, Color.white, 3);
+            if (!whiteOnly) bb = MakeSprite(SkillFX.BurstB[UnityEngine.Random.Range(0, 4)], 2.0f * scale, Color.white, 4);
             swarm = new Swarm(this);
             // The count is 10·√scale clamped to 8–18. At scale 1.6 that gives round(12.6) = 13
             // butterflies; at scale 6 it caps at 18.

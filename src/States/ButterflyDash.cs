@@ -89,9 +89,9 @@ namespace SolemnLamentMod.States
                         stacks += Butterfly.Total(body);
                     }
                 }
-                float healFraction = Mathf.Min(shieldCap, stacks * shieldPerStack);
-                if (healFraction > 0f)
-                    healthComponent.AddBarrier(healthComponent.fullCombinedHealth * healFraction);
+                float barrierFraction = Mathf.Min(shieldCap, stacks * shieldPerStack);
+                if (barrierFraction > 0f)
+                    healthComponent.AddBarrier(healthComponent.fullCombinedHealth * barrierFraction);
             }
             base.OnExit();
         }
