@@ -179,7 +179,7 @@ namespace SolemnLamentMod
             if (muzzle) a = muzzle.position;
 
             var coreCol = white ? new Color(1f, 1f, 1f, 1f) : new Color(0.03f, 0.03f, 0.04f, 1f);
-            var haloCol = white ? new Color(1f, 1f, 1f, Life) : new Color(0.85f, 0.85f, 0.9f, 0.28f);
+            var haloCol = white ? new Color(1f, 1f, 1f, 0.22f) : new Color(0.85f, 0.85f, 0.9f, 0.28f);
 
             halo = Line(haloCol, 0.16f, 0);
             core = Line(coreCol, 0.055f, 1);
@@ -245,7 +245,7 @@ namespace SolemnLamentMod
                 var c = lr.startColor;
                 // Alpha is rebuilt from each line's base value, not from its current color, so the
                 // fade does not compound from frame to frame.
-                c.a = ((lr == core) ? 1f : (white ? Life : 0.28f)) * inv;
+                c.a = ((lr == core) ? 1f : (white ? 0.22f : 0.28f)) * inv;
                 lr.startColor = lr.endColor = c;
             }
 
@@ -313,7 +313,7 @@ namespace SolemnLamentMod
                 float t = Mathf.Clamp01(age / FlyLife);
                 fly.transform.position += drift * Time.deltaTime * (1f - t * 0.6f);
                 Face(fly.transform, flyRoll + Mathf.Sin(age * 9f) * 12f);   // wobble
-                float squash = 0.3f + FlyLife * Mathf.Abs(Mathf.Sin(age * 20f));
+                float squash = 0.3f + 0.7f * Mathf.Abs(Mathf.Sin(age * 20f));
                 fly.transform.localScale = new Vector3(0.38f * squash, 0.38f, 1f);
                 // The butterfly stays opaque for the first 60% of its 0.7 s, then fades linearly,
                 // so at t = 0.8 alpha is 0.5.
