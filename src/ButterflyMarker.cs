@@ -63,7 +63,7 @@ namespace SolemnLamentMod
             float a = phase + t * 0.6f + k * 6.2832f / Mathf.Max(1, total);
             float y = Mathf.Sin(t * 2.2f + k) * 0.12f;
             sr.transform.position = c + new Vector3(Mathf.Cos(a) * ring, y, Mathf.Sin(a) * ring);
-            FXBase.FaceT(sr.transform, Mathf.Sin(t * 1.7f + k) * 15f);
+            FXBase.Face(sr.transform, Mathf.Sin(t * 1.7f + k) * 15f);
             float f = 0.35f + 0.65f * Mathf.Abs(Mathf.Sin(t * 5f + k * 1.3f));
             sr.transform.localScale = new Vector3(size * f, size, 1);
         }

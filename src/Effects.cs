@@ -98,7 +98,7 @@ namespace SolemnLamentMod
 
         /// <summary>
         /// Prefers the first rig that has a scene camera, then falls back to Camera.main. A null
-        /// result makes FaceT leave the rotation unchanged.
+        /// result makes Face leave the rotation unchanged.
         /// </summary>
         internal static Camera Cam()
         {
@@ -131,13 +131,11 @@ namespace SolemnLamentMod
             return sr;
         }
 
-        protected static void Face(Transform t, float roll) => FaceT(t, roll);
-
         /// <summary>
         /// Points the forward axis along the line from the camera through the object, with the
         /// camera's up, then rolls by roll degrees, so a flat sprite faces the viewer.
         /// </summary>
-        internal static void FaceT(Transform t, float roll)
+        internal static void Face(Transform t, float roll)
         {
             var cam = Effects.Cam();
             if (!cam) return;

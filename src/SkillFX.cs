@@ -101,7 +101,7 @@ namespace SolemnLamentMod
                 v[i] *= Mathf.Exp(-drag * dt);
                 v[i] += Vector3.up * 0.9f * dt;
                 sr.transform.position += v[i] * dt;
-                FXBase.FaceT(sr.transform, roll[i] + Mathf.Sin(age * 7f + phase[i]) * 15f);
+                FXBase.Face(sr.transform, roll[i] + Mathf.Sin(age * 7f + phase[i]) * 15f);
                 // The wing flap squashes the x scale to between 0.25 and 1 of size.
                 float f = 0.25f + 0.75f * Mathf.Abs(Mathf.Sin(age * 18f + phase[i]));
                 sr.transform.localScale = new Vector3(size[i] * f, size[i], 1);
