@@ -31,7 +31,7 @@ namespace SolemnLamentMod
         /// </summary>
         private static readonly FieldInfo SkillFamilyField =
             typeof(GenericSkill).GetField("_skillFamily",
-                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+                BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
 
         public static void Init()
         {
@@ -59,7 +59,7 @@ namespace SolemnLamentMod
             // The fire states call TakeColor on this component to alternate between the two
             // pistols.
             BodyPrefab.AddComponent<GunController>();
-            var jumpFx = BodyPrefab.AddComponent<JumpFX>();
+            BodyPrefab.AddComponent<JumpFX>();
             var portrait = Effects.LoadSprite("icon_portrait");
             // If no portrait sprite loads, the cloned Commando portrait stays in place.
             if (portrait) body.portraitIcon = portrait.texture;
